@@ -1,0 +1,17 @@
+namespace LibertyHand
+{
+    internal enum MenuBindingScope
+    {
+        Global,
+        Hand,
+        Freecam
+    }
+
+    internal enum HandMenuHitKind
+    {
+        None,
+        Row,
+        Tab,
+        Close
+    }
+}
