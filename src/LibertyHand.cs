@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using GTA;
 using GTA.Euphoria;
 using GTA.Native;
+using Pointer = GTA.Native.Pointer;
 
 namespace LibertyHand
 {

@@ -173,7 +173,7 @@ namespace LibertyHand {
             return Enum.IsDefined(typeof(Keys), key);
         }
 
-        public static bool Overlaps(MenuBindingScope a, MenuBindingScope b) { return a == MenuBindingScope.Both || b == MenuBindingScope.Both || a == b; }
+        public static bool Overlaps(MenuBindingScope a, MenuBindingScope b) { return a == MenuBindingScope.Global || b == MenuBindingScope.Global || a == b; }
         static bool SameKey(Keys a, Keys b) {
             if (a == b) return true;
             if (a == Keys.ShiftKey) return b == Keys.LShiftKey || b == Keys.RShiftKey;
@@ -187,7 +187,7 @@ namespace LibertyHand {
         public static bool Conflicts(Keys key, MenuBindingScope scope, string field, IDictionary<string, Keys> keys, IDictionary<string, MenuBindingScope> scopes, out string other) {
             other = string.Empty;
             if (scope != MenuBindingScope.Hand && (key == Keys.W || key == Keys.A || key == Keys.S || key == Keys.D)) { other = "freecam movement"; return true; }
-            if (scope == MenuBindingScope.Both && (key == Keys.Tab || key == Keys.Return || key == Keys.Up || key == Keys.Down || key == Keys.Left || key == Keys.Right)) { other = "menu navigation"; return true; }
+            if (scope == MenuBindingScope.Global && (key == Keys.Tab || key == Keys.Return || key == Keys.Up || key == Keys.Down || key == Keys.Left || key == Keys.Right)) { other = "menu navigation"; return true; }
             foreach (KeyValuePair<string, Keys> pair in keys) if (pair.Key != field && SameKey(pair.Value, key) && Overlaps(scope, scopes[pair.Key])) { other = pair.Key; return true; }
             return false;
         }

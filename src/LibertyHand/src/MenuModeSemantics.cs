@@ -6,12 +6,4 @@ namespace LibertyHand
         Hand,
         Freecam
     }
-
-    internal enum HandMenuHitKind
-    {
-        None,
-        Row,
-        Tab,
-        Close
-    }
 }

@@ -16,7 +16,7 @@ namespace LibertyHand
 
         private enum LiveTuningMode
         {
-            Distance,
+            HoldDistance,
             Pull,
             Push
         }

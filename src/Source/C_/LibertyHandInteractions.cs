@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using GTA;
+using GTA.Euphoria;
 using GTA.Native;
 
 namespace LibertyHand
@@ -38,6 +39,7 @@ namespace LibertyHand
             Tick += OnTick;
             KeyDown += OnKeyDown;
             PerFrameDrawing += OnDraw;
+            AppDomain.CurrentDomain.DomainUnload += delegate { _auraTrace.Shutdown(SafeLog); _auraRenderer.Shutdown(); };
             SafeLog("Loaded for GTA IV " + Game.Version +
                     "; episode=" + SafeEpisodeName() + ".");
             if (_config.NotifyOnLoad && _config.ShowNotifications)
