@@ -194,7 +194,7 @@ namespace LibertyHand
                 }
                 else if (hit.Kind == HandMenuHitKind.Row && hit.Index < rows.Length)
                 {
-                    if (activate) ActivateMenuRow(rows[hit.Index], hit.Adjustment);
+                    if (activate && hit.Index == _menu.Row) ActivateMenuRow(rows[hit.Index], hit.Adjustment);
                     else
                     {
                         _menu.SelectPointerRow(hit.Index, rows.Length, Game.GameTime);

@@ -1,7 +1,7 @@
 /* Stand-in for LibertyHandAura.dll, the optional Direct3D outline/glow renderer that Liberty Hand's
  * AuraRendererBridge loads from its scripts folder. Not a renderer: it keeps the configuration, reads
- * the selection published to the trace stand-in (LH_AuraTrace_Selection, via dlsym; the Win32
- * stand-in's LoadLibraryExW opens both with RTLD_GLOBAL) and reports that selection composited
+ * the selection published to the trace stand-in in the same folder (LH_AuraTrace_Selection, via
+ * dlopen/dlsym of the already loaded LibertyHandAuraTrace.dll beside it) and reports that selection composited
  * (status 3) with the 128-byte snapshot layout the bridge checks. Times use the same monotonic
  * milliseconds as the Win32 stand-in's GetTickCount64.
  * Built with gcc -shared -fPIC into a file named LibertyHandAura.dll. */
@@ -44,12 +44,31 @@ int LH_Aura_Configure(const Config *value, uint32_t bytes)
     return 1;
 }
 
+/* The trace stand-in beside this file: a process that loads several game folders (the tests) has one of each per folder. */
+static SelectionFn trace_selection(void)
+{
+    Dl_info self;
+    char path[4096];
+    char *slash;
+    void *trace;
+    SelectionFn selection;
+    if (!dladdr((void *)trace_selection, &self) || self.dli_fname == NULL || strlen(self.dli_fname) + 32 > sizeof path) return NULL;
+    strcpy(path, self.dli_fname);
+    slash = strrchr(path, '/');
+    strcpy(slash ? slash + 1 : path, "LibertyHandAuraTrace.dll");
+    trace = dlopen(path, RTLD_NOW | RTLD_NOLOAD);
+    if (trace == NULL) return NULL;
+    selection = (SelectionFn)dlsym(trace, "LH_AuraTrace_Selection");
+    dlclose(trace); /* only the reference RTLD_NOLOAD added */
+    return selection;
+}
+
 int LH_Aura_Snapshot(void *out, uint32_t bytes)
 {
     uint8_t s[128];
     uint32_t handle = 0, kind = 0, status;
     uint64_t last = 0;
-    SelectionFn selection = (SelectionFn)dlsym(RTLD_DEFAULT, "LH_AuraTrace_Selection");
+    SelectionFn selection = trace_selection();
     int selected = selection != NULL && selection(&handle, &kind);
     if (out == NULL || bytes < sizeof s) return 0;
     snapshots++;
