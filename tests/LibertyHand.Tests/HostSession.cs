@@ -43,6 +43,16 @@ namespace LibertyHand.Tests
             return output;
         }
 
+        /// <summary>Two cars 8 m apart (x -4 and 4, 12 m ahead), interaction held with the cursor on the left one.</summary>
+        public static HostSession TwoCars(string ini, out int a, out int b)
+        {
+            HostSession session = new HostSession(ini);
+            a = session.Spawn("spawn vehicle car -4 12 0");
+            b = session.Spawn("spawn vehicle car 4 12 0");
+            session.Run("tick 5", "key LMenu down", "tick 3", "mouse -0.1 0", "tick 4");
+            return session;
+        }
+
         public int Spawn(string line) { return int.Parse(Run(line).Last()); }
         public Vector3 Position(int handle) { return Host.Find(handle).Position; }
 

@@ -23,21 +23,11 @@ namespace LibertyHand.Tests
             return count;
         }
 
-        /// <summary>Two cars 8 m apart at screen x 0.4 and 0.6, selected by moving the cursor.</summary>
-        private static HostSession TwoCars(string ini, out int a, out int b)
-        {
-            HostSession session = new HostSession(ini);
-            a = session.Spawn("spawn vehicle car -4 12 0");
-            b = session.Spawn("spawn vehicle car 4 12 0");
-            session.Run("tick 5", "key LMenu down", "tick 3", "mouse -0.1 0", "tick 4");
-            return session;
-        }
-
         [Fact]
         public void GLinksTwoCarsWithADrawnCableThatShiftWheelWinchesInAndGUnlinks()
         {
             int a, b;
-            using (HostSession s = TwoCars(null, out a, out b))
+            using (HostSession s = HostSession.TwoCars(null, out a, out b))
             {
                 s.Run(PressG);
                 s.Run("mouse 0.2 0", "tick 4");
@@ -62,7 +52,7 @@ namespace LibertyHand.Tests
         {
             // The held car cannot outpull the default 18 m cable from a pinned partner, so the limit is lowered.
             int a, b;
-            using (HostSession s = TwoCars("[Tether]\nMaximumStretch=2\n", out a, out b))
+            using (HostSession s = HostSession.TwoCars("[Tether]\nMaximumStretch=2\n", out a, out b))
             {
                 s.Run("button Middle down", "tick 2", "button Middle up");
                 s.Run(PressG);
@@ -83,7 +73,7 @@ namespace LibertyHand.Tests
         public void LinksBeyondMaximumLengthOrMaxLinksAreRefused()
         {
             int a, b;
-            using (HostSession s = TwoCars("[Tether]\nMaxLinks=1\nMaximumLength=6\n", out a, out b))
+            using (HostSession s = HostSession.TwoCars("[Tether]\nMaxLinks=1\nMaximumLength=6\n", out a, out b))
             {
                 int ped = s.Spawn("spawn ped ped 0 12 0");
                 s.Run(PressG);

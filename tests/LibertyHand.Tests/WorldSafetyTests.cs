@@ -14,21 +14,11 @@ namespace LibertyHand.Tests
             return s.Log.Split('\n').Count(line => line.Contains(text));
         }
 
-        /// <summary>Cars at -4 and 4 m; interaction held with the cursor on the left one.</summary>
-        private static HostSession TwoCars(string ini, out int a, out int b)
-        {
-            HostSession session = new HostSession(ini);
-            a = session.Spawn("spawn vehicle car -4 12 0");
-            b = session.Spawn("spawn vehicle car 4 12 0");
-            session.Run("tick 5", "key LMenu down", "tick 3", "mouse -0.1 0", "tick 4");
-            return session;
-        }
-
         [Fact]
         public void F8TurnsTheModOffEndingHoldPinAndTetherAndOnAgain()
         {
             int a, b;
-            using (HostSession s = TwoCars("[Visuals]\nNotifyOnLoad=false\n", out a, out b))
+            using (HostSession s = HostSession.TwoCars("[Visuals]\nNotifyOnLoad=false\n", out a, out b))
             {
                 s.Run(Pin);
                 s.Run(LinkLeftToRight);
@@ -49,7 +39,7 @@ namespace LibertyHand.Tests
         public void F10ReloadsTheEditedIniAndResetsPins()
         {
             int a, b;
-            using (HostSession s = TwoCars(null, out a, out b))
+            using (HostSession s = HostSession.TwoCars(null, out a, out b))
             {
                 s.Run(Pin);
                 s.Run("key LMenu up", "tick 2");
@@ -89,7 +79,7 @@ namespace LibertyHand.Tests
             foreach (bool disable in new[] { true, false })
             {
                 int a, b;
-                using (HostSession s = TwoCars("[Targets]\nDisableDuringMissions=" + disable + "\n", out a, out b))
+                using (HostSession s = HostSession.TwoCars("[Targets]\nDisableDuringMissions=" + disable + "\n", out a, out b))
                 {
                     s.Run(LinkLeftToRight);
                     s.Run("set mission on", "tick 3");
@@ -108,7 +98,7 @@ namespace LibertyHand.Tests
             foreach (bool unfreeze in new[] { true, false })
             {
                 int a, b;
-                using (HostSession s = TwoCars("[Safety]\nUnfreezeOnEpisodeChange=" + unfreeze + "\n", out a, out b))
+                using (HostSession s = HostSession.TwoCars("[Safety]\nUnfreezeOnEpisodeChange=" + unfreeze + "\n", out a, out b))
                 {
                     s.Run(Pin);
                     s.Run(LinkLeftToRight);
