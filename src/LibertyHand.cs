@@ -52,7 +52,7 @@ namespace LibertyHand
             }
             Vector3 centerHoldPoint = GetHoldControlPoint(_held);
             if (_held.Kind == TargetKind.Ped) BeginPedHold(centerHoldPoint);
-            float centerDistance = _held.Kind == TargetKind.Vehicle || _held.Kind == TargetKind.Ped
+            float centerDistance = _held.Kind == TargetKind.Vehicle || _held.Kind == TargetKind.Ped || _config.UseScreenSpaceHolding
                 ? PhysicsMath.Dot(centerHoldPoint - rayOrigin, _mouseRayForward)
                 : _hoverDistance;
             _holdDistance = PhysicsMath.Clamp(centerDistance, _config.MinimumDistance, _config.MaximumDistance);

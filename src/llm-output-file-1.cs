@@ -53,7 +53,7 @@ namespace LibertyHand
             direction = 0;
             if (_mouseWheel.Available)
             {
-                direction = -_mouseWheel.Read();
+                direction = _mouseWheel.Read();
                 if (direction != 0 && !_wheelInputLogged)
                 {
                     _wheelInputLogged = true;
@@ -377,7 +377,7 @@ namespace LibertyHand
             _runtimeTuningSavePending = false;
             try
             {
-                List<string> lines = new List<string>(File.ReadAllLines(_iniPath));
+                List<string> lines = File.Exists(_iniPath) ? new List<string>(File.ReadAllLines(_iniPath)) : new List<string>();
                 SetIniValue(lines, "LiveTuning", "PullPower", _config.PullPower.ToString("0.00", CultureInfo.InvariantCulture));
                 SetIniValue(lines, "LiveTuning", "PushPower", _config.PushPower.ToString("0.00", CultureInfo.InvariantCulture));
                 SetIniValue(lines, "ForceStyle", "Current", ForceStyleName(_forceStyle));

@@ -49,7 +49,7 @@ namespace LibertyHand
                     {
                         graphics.CompositingMode =
                             System.Drawing.Drawing2D.CompositingMode.SourceCopy;
-                        graphics.DrawImageUnscaled(source, 0, 0);
+                        graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height));
                     }
                     Rectangle bounds = ArtworkBounds(opaque);
                     using (Bitmap artwork = opaque.Clone(

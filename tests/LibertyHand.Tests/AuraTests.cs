@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace LibertyHand.Tests
@@ -22,6 +24,19 @@ namespace LibertyHand.Tests
             return points;
         }
 
+        [DllImport("libdl.so.2")] private static extern IntPtr dlopen(string file, int mode);
+        [DllImport("libdl.so.2")] private static extern IntPtr dlsym(IntPtr library, string name);
+        private delegate int SelectionFunction(out uint handle, out uint kind);
+
+        // The handle the mod last published to the (stand-in) Aura trace library it loaded, 0 for none.
+        private static uint PublishedSelection(HostSession session)
+        {
+            IntPtr library = dlopen(Path.Combine(session.Folder, "scripts", "LibertyHandAuraTrace.dll"), 1);
+            SelectionFunction selection = (SelectionFunction)Marshal.GetDelegateForFunctionPointer(dlsym(library, "LH_AuraTrace_Selection"), typeof(SelectionFunction));
+            uint handle, kind;
+            return selection(out handle, out kind) == 1 ? handle : 0u;
+        }
+
         private static Bitmap HoverCar(HostSession session)
         {
             session.Spawn("spawn vehicle car 0 12 0");
@@ -38,6 +53,18 @@ namespace LibertyHand.Tests
                 Assert.Contains("Optional Aura renderer hooked.", session.Log);
                 Assert.Contains("Aura renderer status=3, error=0,", session.Log);
                 Assert.Empty(Find(frame, IsHoverBox));
+            }
+        }
+
+        [Fact]
+        public void TheAuraLetsGoOfTheTargetWhenTheModIsTurnedOffMidInteraction()
+        {
+            using (HostSession session = new HostSession())
+            {
+                HoverCar(session);
+                Assert.NotEqual(0u, PublishedSelection(session));
+                session.Run("key F8 down", "key F8 up", "tick 3");
+                Assert.Equal(0u, PublishedSelection(session));
             }
         }
 

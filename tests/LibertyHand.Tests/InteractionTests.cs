@@ -138,6 +138,31 @@ namespace LibertyHand.Tests
         }
 
         [Fact]
+        public void AGrabbedPropOffTheScreenCentreStaysPutUntilTheCursorMoves()
+        {
+            using (HostSession s = new HostSession())
+            {
+                int prop = s.Spawn("spawn object prop 10 12 0");
+                s.Run("tick 100", "key LMenu down", "tick 3", "mouse 0.2 0", "tick 1", "mouse 0.055 0", "tick 5", "button Left down", "tick 60");
+                Assert.Contains("Grabbed object handle=" + prop, s.Log);
+                Assert.True((s.Position(prop) - new Vector3(10f, 12f, 0f)).Length() < 0.3f, "prop at " + s.Position(prop));
+            }
+        }
+
+        [Fact]
+        public void AHeldPoliceCarLiftsOnlyPastItsThresholdAndTurnsBackWithTheCursor()
+        {
+            using (HostSession s = new HostSession())
+            {
+                int car = s.Spawn("spawn vehicle police 0 12 0");
+                s.Run("tick 100", "key LMenu down", "tick 3", "button Left down", "tick 3", "mouse 0 -0.08", "tick 60");
+                Assert.True(s.Position(car).Z < 0.1f, "police car at " + s.Position(car)); // PoliceLiftScreenThreshold 0.18
+                s.Run("mouse 0 0.08", "tick 30", "mouse 0.25 0", "tick 20", "mouse -0.25 0", "tick 10");
+                Assert.True(s.Host.Find(car).Velocity.X < 0f, "velocity " + s.Host.Find(car).Velocity); // the leash drops the lead on a reversal
+            }
+        }
+
+        [Fact]
         public void ARightClickPushesThePedestrianAwayAlongTheCursorRay()
         {
             using (HostSession s = new HostSession())
@@ -208,6 +233,11 @@ namespace LibertyHand.Tests
                 s.Run("key T down", "tick 1", "key T up", "tick 35");
                 Assert.Contains("Force style changed to Heavy.", s.Log);
                 Assert.Contains("Current=Heavy", Ini(s));
+            }
+            using (HostSession s = new HostSession(null, "LibertyHand.ini"))
+            {
+                s.Run("tick 100", "key LMenu down", "tick 3", "key R down", "tick 1", "key R up", "key E down", "tick 1", "key E up", "tick 40");
+                Assert.Contains("PullPower=1.25", Ini(s)); // a missing INI is created
             }
         }
 

@@ -33,6 +33,14 @@ namespace LibertyHand.Tests
                 Assert.Contains("text: Liberty Hand enabled", s.Run("key F8 down", "tick 1", "key F8 up", "tick 3"));
                 Assert.Equal(2, Count(s, "Interaction mode started."));
             }
+            using (HostSession s = new HostSession())
+            {
+                // Off with F8, then on again with the menu's first row.
+                s.Run("tick 5", "key F8 down", "key F8 up", "tick 2", "key F9 down", "tick", "key F9 up", "tick 40", "key Return down", "key Return up", "tick 100");
+                Assert.Contains("Enabled=true", File.ReadAllText(s.IniPath));
+                s.Run("key F9 down", "tick", "key F9 up", "tick 40", "key LMenu down", "tick 3");
+                Assert.Equal(1, Count(s, "Interaction mode started."));
+            }
         }
 
         [Fact]

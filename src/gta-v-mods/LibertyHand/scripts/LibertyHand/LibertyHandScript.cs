@@ -35,9 +35,9 @@ namespace LibertyHand
             if (!TryBuildDesiredHoldPoint(rayOrigin, rayDirection, holdReference, out desired)) desired = rayOrigin + rayDirection * _holdDistance;
             if (_held.Kind == LibertyHandScript.TargetKind.Ped && (!PhysicsMath.IsFinite(desired) || (desired - holdReference).Length() > _config.BreakDistance)) { ReleaseHeld("break distance"); return; }
 
-            bool verticalHold = _held.Kind == LibertyHandScript.TargetKind.Vehicle && (_heldVehicleIsBoat || Math.Abs(_interactionCursorPosition.Y - _heldVehicleGrabMouseY) >= _config.VehicleVerticalActivationScreenY);
+            bool verticalHold = _held.Kind == LibertyHandScript.TargetKind.Vehicle && (_heldVehicleIsBoat || Math.Abs(_interactionCursorPosition.Y - _heldVehicleGrabMouseY) >= (_heldVehicleIsPoliceCar && _config.PoliceAssistEnabled ? _config.PoliceLiftScreenThreshold : _config.VehicleVerticalActivationScreenY));
             if (_held.Kind == LibertyHandScript.TargetKind.Vehicle)
-                desired = _heldVehicleIsBoat ? _vehicleHold.UpdateBoatTarget(desired, holdReference, Game.LastFrameTime, _config) : _vehicleHold.UpdateTarget(desired, holdReference, Game.LastFrameTime, _config, verticalHold, false);
+                desired = _heldVehicleIsBoat ? _vehicleHold.UpdateBoatTarget(desired, holdReference, Game.LastFrameTime, _config) : _vehicleHold.UpdateTarget(desired, holdReference, Game.LastFrameTime, _config, verticalHold, _heldVehicleIsPoliceCar && _config.PoliceAssistEnabled);
             else if (_held.Kind == LibertyHandScript.TargetKind.Ped)
                 desired = _pedHold.UpdateTarget(desired, holdReference, Game.LastFrameTime, _config);
             Vector3 error = desired - holdReference;
