@@ -149,7 +149,7 @@ namespace LibertyHand
 
         private void CloseHandMenu(bool animate)
         {
-            if (!_menu.Open && !_menu.Closing) return;
+            if (!_menu.IsVisible(Game.GameTime)) return;
             CancelMenuKeyCapture();
             if (animate) _menu.BeginClose(Game.GameTime);
             else _menu.HideNow();

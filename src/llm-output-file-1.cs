@@ -117,7 +117,7 @@ namespace LibertyHand
                 result = "Pull x" + _config.PullPower.ToString("0.00", CultureInfo.InvariantCulture);
             else
                 result = "Push x" + _config.PushPower.ToString("0.00", CultureInfo.InvariantCulture);
-            return result + " | " + ForceStyleName(_forceStyle);
+            return result + (_config.ForceStylesEnabled ? " | " + ForceStyleName(_forceStyle) : string.Empty);
         }
 
         private void ApplyConfiguredForceStyle()

@@ -72,6 +72,14 @@ namespace LibertyHand.Tests
                 s.Run("set mission on", "tick 2");
                 Assert.Contains("Free camera disabled (mission active).", s.Log);
             }
+            using (HostSession s = new HostSession("[FreeCamera]\nDisableDuringMissions=false\n"))
+            {
+                s.Run(AltC);
+                s.Run("set mission on", "tick 2");
+                s.Run(AltC);
+                Assert.Contains("Free camera disabled (toggle).", s.Log);
+                Assert.Contains("control=on", s.Run("state")[0]);
+            }
         }
     }
 }

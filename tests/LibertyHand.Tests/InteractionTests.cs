@@ -239,6 +239,16 @@ namespace LibertyHand.Tests
                 s.Run("tick 100", "key LMenu down", "tick 3", "key R down", "tick 1", "key R up", "key E down", "tick 1", "key E up", "tick 40");
                 Assert.Contains("PullPower=1.25", Ini(s)); // a missing INI is created
             }
+            // With presets off the HUD names none: a saved Chaos draws the same HUD as Normal.
+            Bitmap[] frames = new[] { "Chaos", "Normal" }.Select(style =>
+            {
+                using (HostSession s = new HostSession("[ForceStyle]\nEnabled=false\nCurrent=" + style + "\n"))
+                {
+                    s.Run("tick 100", "key LMenu down", "tick 40");
+                    return new Bitmap(s.Host.Frame);
+                }
+            }).ToArray();
+            Assert.Equal(0, Enumerable.Range(0, 1280 * 720).Count(i => frames[0].GetPixel(i % 1280, i / 1280) != frames[1].GetPixel(i % 1280, i / 1280)));
         }
 
         [Fact]

@@ -116,6 +116,14 @@ namespace LibertyHand.Tests
                     Assert.Equal(!unfreeze, s.Host.IsFrozen(a));
                 }
             }
+            using (HostSession s = new HostSession("[Safety]\nReleaseOnEpisodeChange=false\n"))
+            {
+                // The menu used once before; the interaction held through the change keeps its cursor.
+                int car = s.Spawn("spawn vehicle car 4 12 0");
+                s.Run("tick 5", "key F9 down", "tick", "key F9 up", "tick 40", "key Escape down", "key Escape up", "tick 60");
+                s.Run("key LMenu down", "tick 3", "episode 1", "tick 2", "mouse 0.1 0", "tick 3", "button Left down", "tick 3");
+                Assert.Contains("Grabbed vehicle handle=" + car, s.Log);
+            }
         }
     }
 }
