@@ -161,25 +161,25 @@ namespace LibertyHand
             }
         }
 
-        private HandMenuRow B(string label, string field, string ini, string help)
+        private HandMenuRow BoolRow(string label, string field, string ini, string help)
         {
             int dot = ini.LastIndexOf('.');
             return BoolSetting(ini.Substring(0, dot), ini.Substring(dot + 1), field, label, help);
         }
 
-        private HandMenuRow N(string label, string field, string ini, float step, float min, float max, string unit, string help)
+        private HandMenuRow NumberRow(string label, string field, string ini, float step, float min, float max, string unit, string help)
         {
             int dot = ini.LastIndexOf('.');
             return NumberSetting(ini.Substring(0, dot), ini.Substring(dot + 1), field, label, step, min, max, unit, help);
         }
 
-        private HandMenuRow ND(string label, string field, string ini, float step, Func<float> min, Func<float> max, string unit, string help)
+        private HandMenuRow NumberRow(string label, string field, string ini, float step, Func<float> min, Func<float> max, string unit, string help)
         {
             int dot = ini.LastIndexOf('.');
             return NumberSetting(ini.Substring(0, dot), ini.Substring(dot + 1), field, label, step, min, max, unit, help);
         }
 
-        private HandMenuRow K(string label, string field, string ini, MenuBindingScope scope, string help)
+        private HandMenuRow KeyRow(string label, string field, string ini, MenuBindingScope scope, string help)
         {
             int dot = ini.LastIndexOf('.');
             return KeySetting(ini.Substring(0, dot), ini.Substring(dot + 1), field, label, scope, help);
