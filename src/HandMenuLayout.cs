@@ -42,17 +42,17 @@ namespace LibertyHand
                 {
                     throw new InvalidDataException("Logo exceeds 4096px.");
                 }
-                using (Bitmap opaque = new Bitmap(
+                using (Bitmap copy = new Bitmap(
                     source.Width, source.Height, PixelFormat.Format32bppArgb))
                 {
-                    using (Graphics graphics = Graphics.FromImage(opaque))
+                    using (Graphics graphics = Graphics.FromImage(copy))
                     {
                         graphics.CompositingMode =
                             System.Drawing.Drawing2D.CompositingMode.SourceCopy;
                         graphics.DrawImage(source, new Rectangle(0, 0, source.Width, source.Height));
                     }
-                    Rectangle bounds = ArtworkBounds(opaque);
-                    using (Bitmap artwork = opaque.Clone(
+                    Rectangle bounds = ArtworkBounds(copy);
+                    using (Bitmap artwork = copy.Clone(
                         bounds, PixelFormat.Format32bppArgb))
                     using (MemoryStream output = new MemoryStream())
                     {

@@ -77,25 +77,25 @@ namespace LibertyHand
                 state.VisualProgress(now) * 620f : 10000f;
             float rowScroll, selected;
             state.Navigation(now, out rowScroll, out selected);
-            float rowGlide = Ease((age - 65f) / 250f);
-            float metricGlide = Ease(age / 460f);
+            float panelFade = Ease((age - 65f) / 250f);
+            float panelSlide = Ease(age / 460f);
             float optionSwitch = !state.PointerSelection && state.AnimationEnabled &&
                 state.ChangedAt > state.OpenedAt ?
                 1f - Ease(Math.Max(0, now - state.ChangedAt) / 170f) : 0f;
             float unit = (float)screen.Height / screen.Width;
             RectangleF panel = HandMenuLayout.Panel(screen);
-            float panelX = panel.X - unit * 0.035f * (1f - metricGlide);
+            float panelX = panel.X - unit * 0.035f * (1f - panelSlide);
             float panelY = panel.Y;
             float line = unit * 0.035f;
             float sidebarWidth = Math.Min(panel.Width * 0.26f, unit * 0.305f);
             float bodyX = panelX + sidebarWidth + line;
             float bodyWidth = panel.Width - sidebarWidth - line * 2f;
-            float rowHeight = unit * 0.235f;
+            float valueWidth = unit * 0.235f;
             float rowTop = panelY + 0.254f;
             float rowGap = 0.0535f;
-            Color ink = Ink(rowGlide, 244, 248, 251);
-            Color muted = Ink(rowGlide, 147, 162, 177);
-            Color accent = Ink(rowGlide, 49, 183, 245);
+            Color ink = Ink(panelFade, 244, 248, 251);
+            Color muted = Ink(panelFade, 147, 162, 177);
+            Color accent = Ink(panelFade, 49, 183, 245);
             GTA.FontScaling previousScaling = graphics.Scaling;
             bool complete = false;
             try
@@ -104,19 +104,19 @@ namespace LibertyHand
                     _hitMap.Begin(screen, tab, now);
                 graphics.Scaling = GTA.FontScaling.ScreenUnits;
                 graphics.DrawRectangle(new RectangleF(0f, 0f, 1f, 1f),
-                    Ink(rowGlide * 0.27f, 0, 0, 0));
+                    Ink(panelFade * 0.27f, 0, 0, 0));
                 graphics.DrawRectangle(new RectangleF(
                     panelX, panelY, panel.Width, panel.Height),
-                    Ink(rowGlide * 0.96f, 8, 12, 17));
+                    Ink(panelFade * 0.96f, 8, 12, 17));
                 graphics.DrawRectangle(new RectangleF(
                     panelX, panelY, panel.Width, 0.185f),
-                    Ink(rowGlide, 0, 0, 0));
+                    Ink(panelFade, 0, 0, 0));
                 graphics.DrawRectangle(new RectangleF(
                     panelX, panelY + 0.185f, sidebarWidth,
-                    panel.Height - 0.185f), Ink(rowGlide, 12, 19, 25));
+                    panel.Height - 0.185f), Ink(panelFade, 12, 19, 25));
                 graphics.DrawRectangle(new RectangleF(
                     panelX + sidebarWidth, panelY + 0.206f, unit * 0.001f, 0.616f),
-                    Ink(rowGlide * 0.2f, 49, 183, 245));
+                    Ink(panelFade * 0.2f, 49, 183, 245));
                 DrawEntrance(graphics, panel, unit, age);
                 SlantedBar(graphics, panelX + unit * 0.014f,
                     panelY + 0.014f, unit * 0.014f,
@@ -127,7 +127,7 @@ namespace LibertyHand
                 {
                     graphics.DrawSprite(logo,
                         HandMenuLayout.FitImage(logoArea, logoSize, screen),
-                        Ink(rowGlide, 255, 255, 255));
+                        Ink(panelFade, 255, 255, 255));
                 }
                 else Text(graphics, "LIBERTY HAND", logoArea, ink, _heading);
                 float rightX = panelX + panel.Width * 0.74f;
@@ -139,7 +139,7 @@ namespace LibertyHand
                     muted, _small);
                 graphics.DrawRectangle(new RectangleF(
                     panelX + line, panelY + 0.184f,
-                    panel.Width - line * 2f, 0.002f), Ink(rowGlide * 0.7f, 49, 183, 245));
+                    panel.Width - line * 2f, 0.002f), Ink(panelFade * 0.7f, 49, 183, 245));
                 Text(graphics, "CATEGORIES", new RectangleF(
                     panelX + line, panelY + 0.205f,
                     sidebarWidth - line * 2f, 0.026f), muted, _small);
@@ -185,68 +185,68 @@ namespace LibertyHand
 
                 RectangleF scrollArea = new RectangleF(bodyX, rowTop,
                     bodyWidth, rowGap * HandMenuLayout.VisibleRows);
-                int firstRow = Math.Max(0, (int)Math.Floor((double)rowScroll) - 1);
+                int firstRow = Math.Max(0, (int)Math.Floor(rowScroll) - 1);
                 int lastRow = Math.Min(
                     rows.Length,
-                    (int)Math.Ceiling((double)rowScroll) +
+                    (int)Math.Ceiling(rowScroll) +
                         HandMenuLayout.VisibleRows + 1);
                 for (int index = firstRow; index < lastRow; index++)
                 {
                     float displayed = index - rowScroll;
-                    float enterDelay = Ease((age - 160f - displayed * 30f) / 220f);
+                    float entrance = Ease((age - 160f - displayed * 30f) / 220f);
                     float x = bodyX - unit * 0.028f *
-                        (1f - enterDelay) - unit * 0.008f * optionSwitch;
+                        (1f - entrance) - unit * 0.008f * optionSwitch;
                     float y = rowTop + displayed * rowGap;
                     ClippedRectangle(graphics, new RectangleF(x, y, bodyWidth,
                         rowGap - 0.004f), scrollArea,
-                        Ink(enterDelay * 0.43f, 19, 28, 36));
+                        Ink(entrance * 0.43f, 19, 28, 36));
                 }
-                float selectionDelay = Ease((age - 160f - selected * 30f) / 220f);
+                float selectionEntrance = Ease((age - 160f - selected * 30f) / 220f);
                 float selectionX = bodyX - unit * 0.028f *
-                    (1f - selectionDelay) - unit * 0.008f * optionSwitch;
+                    (1f - selectionEntrance) - unit * 0.008f * optionSwitch;
                 float selectionY = rowTop + selected * rowGap;
                 RectangleF selectionRow = new RectangleF(selectionX, selectionY,
                     bodyWidth, rowGap - 0.004f);
                 if (rows.Length > 0)
                 {
                     ClippedRectangle(graphics, selectionRow, scrollArea,
-                        Ink(selectionDelay * (0.18f + 0.07f * optionSwitch), 49, 183, 245));
+                        Ink(selectionEntrance * (0.18f + 0.07f * optionSwitch), 49, 183, 245));
                     SlantedBar(graphics, selectionX + unit * 0.001f, selectionY,
                         unit * 0.0045f, rowGap - 0.004f, unit * 0.008f,
-                        Ink(selectionDelay, 49, 183, 245));
+                        Ink(selectionEntrance, 49, 183, 245));
                 }
                 for (int index = firstRow; index < lastRow; index++)
                 {
                     float displayed = index - rowScroll;
-                    float enterDelay = Ease((age - 160f - displayed * 30f) / 220f);
+                    float entrance = Ease((age - 160f - displayed * 30f) / 220f);
                     float x = bodyX - unit * 0.028f *
-                        (1f - enterDelay) - unit * 0.008f * optionSwitch;
+                        (1f - entrance) - unit * 0.008f * optionSwitch;
                     float y = rowTop + displayed * rowGap;
                     bool selectedRow = index == state.Row;
                     if (selectedRow)
                     {
                         x = selectionX;
                         y = selectionY;
-                        enterDelay = selectionDelay;
+                        entrance = selectionEntrance;
                     }
                     RectangleF visibleRow = RectangleF.Intersect(
                         new RectangleF(x, y, bodyWidth,
                             rowGap - 0.004f),
                         scrollArea);
-                    float valueX = x + bodyWidth - rowHeight;
+                    float valueX = x + bodyWidth - valueWidth;
                     RectangleF valuePanel = new RectangleF(valueX,
-                        y + 0.006f, rowHeight - unit * 0.007f,
+                        y + 0.006f, valueWidth - unit * 0.007f,
                         rowGap - 0.016f);
                     if (selectedRow || !OverlapsVertically(valuePanel, selectionRow))
                         ClippedRectangle(graphics, valuePanel,
-                            scrollArea, Ink(enterDelay * 0.45f, 0, 0, 0));
+                            scrollArea, Ink(entrance * 0.45f, 0, 0, 0));
                     RectangleF labelRow = new RectangleF(
                         x + unit * 0.024f, y + 0.012f,
-                        bodyWidth - rowHeight - unit * 0.037f, 0.03f);
+                        bodyWidth - valueWidth - unit * 0.037f, 0.03f);
                     bool labelVisible = FitsVertically(labelRow, scrollArea) &&
                         (selectedRow || !OverlapsVertically(labelRow, selectionRow));
                     if (state.Open && !state.CapturingKey &&
-                        enterDelay > 0.75f)
+                        entrance > 0.75f)
                     {
                         if (labelVisible)
                         {
@@ -262,7 +262,7 @@ namespace LibertyHand
                                     new HandMenuHit(HandMenuHitKind.Row, index, -1),
                                     priority + 1);
                                 _hitMap.Add(new RectangleF(
-                                    valueX + rowHeight - unit * 0.045f,
+                                    valueX + valueWidth - unit * 0.045f,
                                     y + 0.006f, unit * 0.038f,
                                     rowGap - 0.016f),
                                     new HandMenuHit(HandMenuHitKind.Row, index, 1),
@@ -274,12 +274,12 @@ namespace LibertyHand
                     {
                         if (labelVisible)
                             ClippedRectangle(graphics, visibleRow, scrollArea,
-                                Ink(enterDelay * 0.07f, 49, 183, 245));
+                                Ink(entrance * 0.07f, 49, 183, 245));
                     }
                     if (labelVisible)
                     {
                         Text(graphics, rows[index].Label,
-                            labelRow, Ink(enterDelay, selectedRow ? 244 : 183,
+                            labelRow, Ink(entrance, selectedRow ? 244 : 183,
                                 selectedRow ? 248 : 196,
                                 selectedRow ? 251 : 207), _body);
                     }
@@ -293,26 +293,26 @@ namespace LibertyHand
                     }
                     RectangleF valueText = new RectangleF(
                         valueX + unit * 0.012f, y + 0.013f,
-                        rowHeight - unit * 0.030f, 0.028f);
+                        valueWidth - unit * 0.030f, 0.028f);
                     if (rows[index].HasStepButtons && !state.CapturingKey)
                     {
                         valueText = new RectangleF(
                             valueX + unit * 0.042f, y + 0.013f,
-                            rowHeight - unit * 0.095f, 0.028f);
+                            valueWidth - unit * 0.095f, 0.028f);
                         RectangleF minus = new RectangleF(
                             valueX + unit * 0.010f, y + 0.013f,
                             unit * 0.025f, 0.028f);
                         RectangleF plus = new RectangleF(
-                            valueX + rowHeight - unit * 0.035f,
+                            valueX + valueWidth - unit * 0.035f,
                             y + 0.013f, unit * 0.025f, 0.028f);
                         if (FitsVertically(minus, scrollArea))
                         {
                             if (labelVisible)
                             {
                                 Text(graphics, "-", minus,
-                                    Ink(enterDelay, 49, 183, 245), _small);
+                                    Ink(entrance, 49, 183, 245), _small);
                                 Text(graphics, "+", plus,
-                                    Ink(enterDelay, 49, 183, 245), _small);
+                                    Ink(entrance, 49, 183, 245), _small);
                             }
                         }
                     }
@@ -320,7 +320,7 @@ namespace LibertyHand
                         (selectedRow || !OverlapsVertically(valueText, selectionRow)))
                     {
                         Text(graphics, value, valueText,
-                            Ink(enterDelay, selectedRow ? 49 : 147,
+                            Ink(entrance, selectedRow ? 49 : 147,
                                 selectedRow ? 183 : 162,
                                 selectedRow ? 245 : 177), _small,
                             GTA.TextAlignment.Right | GTA.TextAlignment.SingleLine);
@@ -341,7 +341,7 @@ namespace LibertyHand
                     float length = rowGap * HandMenuLayout.VisibleRows - 0.004f;
                     graphics.DrawRectangle(
                         new RectangleF(x, rowTop, unit * 0.002f, length),
-                        Ink(rowGlide * 0.18f, 49, 183, 245));
+                        Ink(panelFade * 0.18f, 49, 183, 245));
                     float thumbLength = length * HandMenuLayout.VisibleRows / rows.Length;
                     float thumbY = rowTop + (length - thumbLength) * rowScroll /
                         (rows.Length - HandMenuLayout.VisibleRows);
@@ -351,7 +351,7 @@ namespace LibertyHand
                 float footerY = panelY + 0.649f;
                 graphics.DrawRectangle(new RectangleF(
                     bodyX, footerY, bodyWidth, 0.153f),
-                    Ink(rowGlide * 0.78f, 14, 23, 31));
+                    Ink(panelFade * 0.78f, 14, 23, 31));
                 SlantedBar(graphics, bodyX, footerY,
                     unit * 0.0045f, 0.153f, unit * 0.019f, accent);
                 HandMenuRow currentRow = rows.Length == 0 ? null : rows[state.Row];
@@ -373,7 +373,7 @@ namespace LibertyHand
                 graphics.DrawRectangle(new RectangleF(
                     panelX + line, panelY + 0.827f,
                     panel.Width - line * 2f, 0.001f),
-                    Ink(rowGlide * 0.2f, 49, 183, 245));
+                    Ink(panelFade * 0.2f, 49, 183, 245));
                 string footer = "CLICK: select / again: use | WHEEL: browse | ARROWS: select / tune | TAB: category | ENTER: use";
                 if (state.CapturingKey)
                     footer = "PRESS A KEY TO ASSIGN    /    ESC  cancel";
@@ -385,7 +385,7 @@ namespace LibertyHand
                     unit * 0.18f, 0.028f);
                 Text(graphics, closeKey + "  CLOSE", closeArea, accent, _small,
                     GTA.TextAlignment.Right | GTA.TextAlignment.SingleLine);
-                if (state.Open && !state.CapturingKey && rowGlide > 0.75f)
+                if (state.Open && !state.CapturingKey && panelFade > 0.75f)
                 {
                     _hitMap.Add(new RectangleF(
                         closeArea.X, closeArea.Y - 0.006f,

@@ -37,12 +37,12 @@ namespace LibertyHand
         public void BeginOpen(int now)
         {
             float currentProgress = VisualProgress(now);
-            bool current = IsVisible(now);
+            bool wasVisible = IsVisible(now);
             Open = true;
             Closing = false;
             OpenedAt = now - (int)(currentProgress * Math.Max(150, AnimationDurationMs));
             ChangedAt = now;
-            if (!current) _navigationReady = false;
+            if (!wasVisible) _navigationReady = false;
         }
 
         public void BeginClose(int now)

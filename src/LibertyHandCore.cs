@@ -312,8 +312,8 @@ namespace LibertyHand {
             try {
                 Function.Call(command.Native,
                     new Parameter(command.Handle), new Parameter(command.ForceType),
-                    new Parameter((float)command.Force.X), new Parameter((float)command.Force.Y), new Parameter((float)command.Force.Z),
-                    new Parameter((float)command.Offset.X), new Parameter((float)command.Offset.Y), new Parameter((float)command.Offset.Z),
+                    new Parameter(command.Force.X), new Parameter(command.Force.Y), new Parameter(command.Force.Z),
+                    new Parameter(command.Offset.X), new Parameter(command.Offset.Y), new Parameter(command.Offset.Z),
                     new Parameter(command.Bone), new Parameter(command.RelativeForce),
                     new Parameter(command.RelativeOffset), new Parameter(command.ScaleByMass));
             } catch (Exception exception) {

@@ -62,8 +62,7 @@ namespace LibertyHand
             Vector3 currentTargetForDiagnostic;
             if (TryBuildDesiredHoldPoint(rayOrigin, rayDirection, centerHoldPoint, out currentTargetForDiagnostic))
             {
-                Vector3 errorVector = currentTargetForDiagnostic - centerHoldPoint;
-                initialError = errorVector.Length();
+                initialError = (currentTargetForDiagnostic - centerHoldPoint).Length();
             }
             BeginKineticHold(_held, rayOrigin, rayDirection);
             SafeLog("Grabbed " + _held.DisplayName + " handle=" + _held.Handle +
@@ -163,10 +162,9 @@ namespace LibertyHand
             bool policePlanarPush = _hovered.Kind == TargetKind.Vehicle && _config.PoliceAssistEnabled && IsPoliceRoadVehicleModel(_hovered.Vehicle.Model.Hash);
             if (policePlanarPush && IsPolicePushPulseActive(_hovered)) return;
             float requestedPushForce = _config.PushStrength * GetForceMultiplier(_hovered) * _config.PushPower * PushStyleMultiplier();
-            Vector3 rawPolicePush = policePlanarPush
+            Vector3 force = policePlanarPush
                 ? VehicleHoldController.ComputePolicePlanarImpulse(rayDirection, _hovered.Vehicle.Direction, requestedPushForce, requestedPushForce)
                 : rayDirection * requestedPushForce;
-            Vector3 force = rawPolicePush;
             Vector3 contactPoint = GetInteractionPoint(_hovered, rayOrigin, rayDirection, _hoverDistance);
             Vector3 lever = contactPoint - _hovered.Position;
             float torqueScale = (_hovered.Kind == TargetKind.Vehicle ? _config.VehiclePushTorqueScale : 1.0f) * TorqueStyleMultiplier();
@@ -390,7 +388,7 @@ namespace LibertyHand
                 arms.DisableOnImpact = false;
                 arms.Start();
             }
-            catch (Exception exceptionObject) { Exception exception = exceptionObject; SafeLog("Ped Euphoria activation failed: " + exception.GetType().Name + "."); }
+            catch (Exception exception) { SafeLog("Ped Euphoria activation failed: " + exception.GetType().Name + "."); }
         }
 
         private void RefreshPedEuphoria(Ped ped)

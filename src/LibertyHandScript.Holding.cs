@@ -14,39 +14,39 @@ namespace LibertyHand
         {
             if (_held == null || !_held.Exists || !IsTargetAllowed(_held)) { ResetObjectHold(); ReleaseHeld("invalid or protected entity"); return; }
             if (IsDoorHoldSuspended()) return;
-            if (_held.Kind == LibertyHandScript.TargetKind.Ped && _held.Ped.isAlive && _held.Ped.isRagdoll && _config.PedEuphoriaEnabled && Game.GameTime >= _nextPedEuphoriaRefresh)
+            if (_held.Kind == TargetKind.Ped && _held.Ped.isAlive && _held.Ped.isRagdoll && _config.PedEuphoriaEnabled && Game.GameTime >= _nextPedEuphoriaRefresh)
             {
                 RefreshPedEuphoria(_held.Ped);
                 _heldPedEuphoriaActive = true;
                 _nextPedEuphoriaRefresh = Game.GameTime + _config.PedEuphoriaRefreshMs;
             }
-            if (_held.Kind == LibertyHandScript.TargetKind.Vehicle) SuspendHeldVehicleEngine();
+            if (_held.Kind == TargetKind.Vehicle) SuspendHeldVehicleEngine();
 
             Vector3 position = _held.Position;
             Vector3 grabPoint = GetHoldControlPoint(_held); float closeScale = 1f; float closeTorqueScale = 1f;
-            if (_held.Kind != LibertyHandScript.TargetKind.Vehicle && _config.CloseRangeStabilization && _config.CloseRangeDistance > _config.MinimumDistance + 0.01f)
+            if (_held.Kind != TargetKind.Vehicle && _config.CloseRangeStabilization && _config.CloseRangeDistance > _config.MinimumDistance + 0.01f)
             {
                 float closeFactor = PhysicsMath.Clamp((_holdDistance - _config.MinimumDistance) / (_config.CloseRangeDistance - _config.MinimumDistance), 0f, 1f); closeTorqueScale = closeFactor * closeFactor * (3f - 2f * closeFactor);
                 closeScale = _config.CloseRangePullScale + (1f - _config.CloseRangePullScale) * closeTorqueScale;
             }
-            Vector3 holdReference = _held.Kind == LibertyHandScript.TargetKind.Object ? grabPoint : position + (grabPoint - position) * closeTorqueScale;
-            if (_held.Kind == LibertyHandScript.TargetKind.Object) closeScale = 1f;
+            Vector3 holdReference = _held.Kind == TargetKind.Object ? grabPoint : position + (grabPoint - position) * closeTorqueScale;
+            if (_held.Kind == TargetKind.Object) closeScale = 1f;
             Vector3 desired;
             if (!TryBuildDesiredHoldPoint(rayOrigin, rayDirection, holdReference, out desired)) desired = rayOrigin + rayDirection * _holdDistance;
-            if (_held.Kind == LibertyHandScript.TargetKind.Ped && (!PhysicsMath.IsFinite(desired) || (desired - holdReference).Length() > _config.BreakDistance)) { ReleaseHeld("break distance"); return; }
+            if (_held.Kind == TargetKind.Ped && (!PhysicsMath.IsFinite(desired) || (desired - holdReference).Length() > _config.BreakDistance)) { ReleaseHeld("break distance"); return; }
 
-            bool verticalHold = _held.Kind == LibertyHandScript.TargetKind.Vehicle && (_heldVehicleIsBoat || Math.Abs(_interactionCursorPosition.Y - _heldVehicleGrabMouseY) >= (_heldVehicleIsPoliceCar && _config.PoliceAssistEnabled ? _config.PoliceLiftScreenThreshold : _config.VehicleVerticalActivationScreenY));
-            if (_held.Kind == LibertyHandScript.TargetKind.Vehicle)
+            bool verticalHold = _held.Kind == TargetKind.Vehicle && (_heldVehicleIsBoat || Math.Abs(_interactionCursorPosition.Y - _heldVehicleGrabMouseY) >= (_heldVehicleIsPoliceCar && _config.PoliceAssistEnabled ? _config.PoliceLiftScreenThreshold : _config.VehicleVerticalActivationScreenY));
+            if (_held.Kind == TargetKind.Vehicle)
                 desired = _heldVehicleIsBoat ? _vehicleHold.UpdateBoatTarget(desired, holdReference, Game.LastFrameTime, _config) : _vehicleHold.UpdateTarget(desired, holdReference, Game.LastFrameTime, _config, verticalHold, _heldVehicleIsPoliceCar && _config.PoliceAssistEnabled);
-            else if (_held.Kind == LibertyHandScript.TargetKind.Ped)
+            else if (_held.Kind == TargetKind.Ped)
                 desired = _pedHold.UpdateTarget(desired, holdReference, Game.LastFrameTime, _config);
             Vector3 error = desired - holdReference;
             if (!PhysicsMath.IsFinite(error) || error.Length() > _config.BreakDistance) { ReleaseHeld("break distance"); return; }
 
-            if (_held.Kind == LibertyHandScript.TargetKind.Vehicle && _config.VehicleVelocityController && !_heldVehicleIsBoat && (!_heldVehicleIsPoliceCar || !_config.PoliceAssistEnabled))
+            if (_held.Kind == TargetKind.Vehicle && _config.VehicleVelocityController && !_heldVehicleIsBoat && (!_heldVehicleIsPoliceCar || !_config.PoliceAssistEnabled))
             { ApplyVehicleVelocityControl(error, verticalHold); return; }
 
-            if (_held.Kind == LibertyHandScript.TargetKind.Ped)
+            if (_held.Kind == TargetKind.Ped)
             {
                 float pedForceScale = GetForceMultiplier(_held) * _config.PullPower * closeScale * PullStyleMultiplier();
                 Vector3 pedForce = _pedHold.ComputeForce(error, _held.Ped.Velocity, Game.LastFrameTime, _config, pedForceScale);
@@ -54,7 +54,7 @@ namespace LibertyHand
                 ApplyPedWorldImpulse(_held.Ped, pedForce, Vector3.Zero);
                 return;
             }
-            if (_held.Kind == LibertyHandScript.TargetKind.Vehicle)
+            if (_held.Kind == TargetKind.Vehicle)
             {
                 float vehiclePullScale = GetForceMultiplier(_held) * _config.PullPower * PullStyleMultiplier() * (_heldVehicleHasDriver && !_heldVehicleIsBoat ? _config.DrivenVehiclePullScale : 1f);
                 Vector3 currentVelocity = GetTargetWorldVelocity(_held);
@@ -64,7 +64,7 @@ namespace LibertyHand
                         ? _vehicleHold.ComputePoliceForce(error, currentVelocity, Game.LastFrameTime, _config, vehiclePullScale, DampingStyleMultiplier(), verticalHold)
                         : _vehicleHold.ComputeForce(error, currentVelocity, Game.LastFrameTime, _config, vehiclePullScale, DampingStyleMultiplier(), _heldVehicleHasDriver ? _config.DrivenVehicleMaxForceScale : 1f, verticalHold);
                 Vector3 vehicleTorque = Vector3.Zero;
-                // パトカーでは回転トルクを加えません。
+                // Police cars get no rotational torque.
                 if (!_heldVehicleIsPoliceCar && _config.ApplyTorqueAtClickedPoint && _config.VehicleTorqueScale > 0f)
                 {
                     Vector3 localGrab = holdReference - position;
@@ -77,7 +77,7 @@ namespace LibertyHand
                 UpdateKineticHold(error, vehicleForce, currentVelocity, 0f);
                 return;
             }
-            if ((object)_objectHoldTarget != (object)_held)
+            if (_objectHoldTarget != _held)
             {
                 _objectHold.Reset();
                 _objectHoldTarget = _held;
@@ -94,27 +94,27 @@ namespace LibertyHand
                 Game.LastFrameTime,
                 _config.SpringStrength * objectForceScale * _config.PullPower,
                 _config.Damping * DampingStyleMultiplier() * objectForceScale,
-                objectForceLimit / System.Math.Max(0.0001f, frameScale),
+                objectForceLimit / Math.Max(0.0001f, frameScale),
                 _config.ObjectIntegralStrength,
                 !staticObject);
-            Vector3 torque = Vector3.Zero;
+            Vector3 applicationOffset = Vector3.Zero;
             if (_config.ApplyTorqueAtClickedPoint)
             {
                 Vector3 localGrab = holdReference - position;
                 float objectTorqueScale = _config.CloseRangeTorqueScale + (1f - _config.CloseRangeTorqueScale) * closeTorqueScale;
                 objectTorqueScale *= TorqueStyleMultiplier();
-                torque = ObjectGripGeometry.ApplicationOffset(localGrab, force, true, _config.TorqueStrength * objectTorqueScale, _config.MaximumTorque * objectTorqueScale * frameScale);
+                applicationOffset = ObjectGripGeometry.ApplicationOffset(localGrab, force, true, _config.TorqueStrength * objectTorqueScale, _config.MaximumTorque * objectTorqueScale * frameScale);
             }
-            if (!PhysicsMath.IsFinite(force) || !PhysicsMath.IsFinite(torque)) { ReleaseHeld("non-finite force guard"); return; }
-            ApplyObjectWorldImpulse(_held.Object, force, torque);
+            if (!PhysicsMath.IsFinite(force) || !PhysicsMath.IsFinite(applicationOffset)) { ReleaseHeld("non-finite force guard"); return; }
+            ApplyObjectWorldImpulse(_held.Object, force, applicationOffset);
             LogObjectMotionSample(_held, error, velocity, force, staticObject);
-            if (_held.Kind == LibertyHandScript.TargetKind.Object) UpdateKineticHold(error, force, velocity, objectForceLimit);
+            if (_held.Kind == TargetKind.Object) UpdateKineticHold(error, force, velocity, objectForceLimit);
         }
 
         private float GetObjectPullForceLimit(float closePullScale)
         {
             float sensitivityScale = GetForceMultiplier(_held) * closePullScale * PullStyleMultiplier();
-            return _config.MaximumForce * System.Math.Max(0.05f, sensitivityScale) * PullForceController.FrameScale(Game.LastFrameTime);
+            return _config.MaximumForce * Math.Max(0.05f, sensitivityScale) * PullForceController.FrameScale(Game.LastFrameTime);
         }
 
         private void ApplyVehicleVelocityControl(Vector3 error, bool verticalHold)
@@ -148,7 +148,7 @@ namespace LibertyHand
                 ApplyTargetForce(_held, force, Vector3.Zero);
                 UpdateKineticHold(error, force, currentVelocity, 0f);
             }
-            catch (Exception heldError) { SafeLog("Vehicle velocity control failed: " + heldError.GetType().Name + "."); }
+            catch (Exception ex) { SafeLog("Vehicle velocity control failed: " + ex.GetType().Name + "."); }
         }
 
         private bool TryBuildDesiredHoldPoint(Vector3 rayOrigin, Vector3 rayDirection, Vector3 grabPoint, out Vector3 desiredPoint)
@@ -156,7 +156,7 @@ namespace LibertyHand
             desiredPoint = rayOrigin + rayDirection * _holdDistance;
             if (!_config.UseScreenSpaceHolding)
             {
-                return _held == null || _held.Kind != LibertyHandScript.TargetKind.Vehicle ? PhysicsMath.IsFinite(desiredPoint) : TryBuildHoldPointAtDepth(rayOrigin, rayDirection, PhysicsMath.NormalizeSafe(_mouseRayForward, rayDirection), _holdDistance, out desiredPoint);
+                return _held == null || _held.Kind != TargetKind.Vehicle ? PhysicsMath.IsFinite(desiredPoint) : TryBuildHoldPointAtDepth(rayOrigin, rayDirection, PhysicsMath.NormalizeSafe(_mouseRayForward, rayDirection), _holdDistance, out desiredPoint);
             }
 
             Vector3 forward = PhysicsMath.NormalizeSafe(_mouseRayForward, rayDirection);
@@ -177,7 +177,7 @@ namespace LibertyHand
             return TryBuildHoldPointAtDepth(rayOrigin, worldDirection, forward, depth, out desiredPoint);
         }
 
-        private Vector3 GetHoldControlPoint(LibertyHandScript.TargetRef target)
+        private Vector3 GetHoldControlPoint(TargetRef target)
         {
             if (target == null || !target.Exists)
                 return Vector3.Zero;
@@ -263,18 +263,18 @@ namespace LibertyHand
             return PhysicsMath.IsFinite(desiredPoint);
         }
 
-        private Vector3 GetTargetWorldVelocity(LibertyHandScript.TargetRef target)
+        private Vector3 GetTargetWorldVelocity(TargetRef target)
         {
             if (target == null || !target.Exists) return Vector3.Zero;
-            if (target.Kind != LibertyHandScript.TargetKind.Vehicle) return target.Velocity;
+            if (target.Kind != TargetKind.Vehicle) return target.Velocity;
 
             int handle = target.Handle;
             int modelHash = target.Vehicle.Model.Hash;
-            LibertyHandScript.VehicleMotionSample sample;
+            VehicleMotionSample sample;
             if (!_vehicleMotion.TryGetValue(handle, out sample) || sample.ModelHash != modelHash)
             {
                 if (_vehicleMotion.Count > 128) _vehicleMotion.Clear();
-                sample = new LibertyHandScript.VehicleMotionSample();
+                sample = new VehicleMotionSample();
                 sample.ModelHash = modelHash;
                 _vehicleMotion[handle] = sample;
             }
@@ -315,10 +315,10 @@ namespace LibertyHand
                     }
                     nativeValid = PhysicsMath.IsFinite(native) && native.Length() <= 120f;
                 }
-                catch (Exception reason)
+                catch (Exception ex)
                 {
                     _vehicleSpeedVectorUnavailable = true;
-                    SafeLog("Real vehicle speed native unavailable: " + reason.GetType().Name + ". Using position change instead.");
+                    SafeLog("Real vehicle speed native unavailable: " + ex.GetType().Name + ". Using position change instead.");
                 }
             }
 
@@ -387,10 +387,10 @@ namespace LibertyHand
             return sample.Velocity;
         }
 
-        private string GetVehicleMotionSource(LibertyHandScript.TargetRef target)
+        private string GetVehicleMotionSource(TargetRef target)
         {
-            LibertyHandScript.VehicleMotionSample sample;
-            return target == null || target.Kind != LibertyHandScript.TargetKind.Vehicle || !_vehicleMotion.TryGetValue(target.Handle, out sample)
+            VehicleMotionSample sample;
+            return target == null || target.Kind != TargetKind.Vehicle || !_vehicleMotion.TryGetValue(target.Handle, out sample)
                 ? "not sampled"
                 : sample.Source;
         }
@@ -404,7 +404,7 @@ namespace LibertyHand
             _policePushTarget = null;
         }
 
-        private void StartVehicleMotionDiagnostics(LibertyHandScript.TargetRef target)
+        private void StartVehicleMotionDiagnostics(TargetRef target)
         {
             try
             {
@@ -414,10 +414,10 @@ namespace LibertyHand
                 _vehicleMotionLogsRemaining = 6;
                 SafeLog("Vehicle motion model=" + target.Vehicle.Model.Hash + " missionEntity=" + target.IsMissionEntity + " " + GetVehiclePhysicsState(target) + " world=" + FormatMotionVector(world) + " source=" + GetVehicleMotionSource(target) + " hookHeading=" + FormatMotionVector(hookHeading) + ".");
             }
-            catch (Exception reason) { SafeLog("Vehicle grab diagnostic unavailable: " + reason.GetType().Name + "."); }
+            catch (Exception ex) { SafeLog("Vehicle grab diagnostic unavailable: " + ex.GetType().Name + "."); }
         }
 
-        private void LogVehicleMotionSample(LibertyHandScript.TargetRef target, Vector3 error, Vector3 appliedForce)
+        private void LogVehicleMotionSample(TargetRef target, Vector3 error, Vector3 appliedForce)
         {
             if (_vehicleMotionLogsRemaining <= 0 || Game.GameTime < _nextVehicleMotionLogAt) return;
             _vehicleMotionLogsRemaining--;
@@ -425,16 +425,16 @@ namespace LibertyHand
             try
             {
                 Vector3 world = GetTargetWorldVelocity(target);
-                LibertyHandScript.VehicleMotionSample sample;
+                VehicleMotionSample sample;
                 _vehicleMotion.TryGetValue(target.Handle, out sample);
                 SafeLog("Vehicle hold motion handle=" + target.Handle + " error=" + FormatMotionVector(error) + " world=" + FormatMotionVector(world) + " source=" + GetVehicleMotionSource(target) + " measured=" + (sample != null && sample.MeasuredValid ? FormatMotionVector(sample.MeasuredVelocity) : "invalid") + " native=" + (sample != null ? FormatMotionVector(sample.NativeVelocity) : "unavailable") + " hookHeading=" + FormatMotionVector(target.Vehicle.Velocity) + " carForward=" + FormatMotionVector(target.Vehicle.Direction) + " force=" + FormatMotionVector(appliedForce) + (_heldVehicleIsPoliceCar && _config.PoliceAssistEnabled ? " policeCap=" + _vehicleHold.PoliceForceCap.ToString("0.00", CultureInfo.InvariantCulture) : string.Empty) + " " + GetVehiclePhysicsState(target) + ".");
             }
-            catch (Exception reason) { SafeLog("Vehicle hold diagnostic unavailable: " + reason.GetType().Name + "."); }
+            catch (Exception ex) { SafeLog("Vehicle hold diagnostic unavailable: " + ex.GetType().Name + "."); }
         }
 
-        private void StartVehiclePushDiagnostics(LibertyHandScript.TargetRef target, Vector3 force, string action)
+        private void StartVehiclePushDiagnostics(TargetRef target, Vector3 force, string action)
         {
-            if (target == null || !target.Exists || target.Kind != LibertyHandScript.TargetKind.Vehicle) return;
+            if (target == null || !target.Exists || target.Kind != TargetKind.Vehicle) return;
             try
             {
                 _vehiclePushProbe = target;
@@ -444,12 +444,12 @@ namespace LibertyHand
                 _vehiclePushProbeDueAt = Game.GameTime + 350;
                 SafeLog("Vehicle " + action + " model=" + target.Vehicle.Model.Hash + " missionEntity=" + target.IsMissionEntity + " force=" + FormatMotionVector(force) + " " + GetVehiclePhysicsState(target) + ".");
             }
-            catch (Exception reason) { SafeLog("Vehicle push diagnostic unavailable: " + reason.GetType().Name + "."); }
+            catch (Exception ex) { SafeLog("Vehicle push diagnostic unavailable: " + ex.GetType().Name + "."); }
         }
 
         private void UpdateVehiclePushDiagnostics()
         {
-            LibertyHandScript.TargetRef probe = _vehiclePushProbe;
+            TargetRef probe = _vehiclePushProbe;
             if (probe == null || Game.GameTime - _vehiclePushProbeDueAt < 0) return;
             _vehiclePushProbe = null;
             try
@@ -458,15 +458,15 @@ namespace LibertyHand
                 Vector3 displacement = probe.Position - _vehiclePushProbeStart;
                 SafeLog("Vehicle " + _vehiclePushProbeAction + " response model=" + probe.Vehicle.Model.Hash + " displacement350ms=" + FormatMotionVector(displacement) + " force=" + FormatMotionVector(_vehiclePushProbeForce) + " " + GetVehiclePhysicsState(probe) + ".");
             }
-            catch (Exception reason) { SafeLog("Vehicle push response unavailable: " + reason.GetType().Name + "."); }
+            catch (Exception ex) { SafeLog("Vehicle push response unavailable: " + ex.GetType().Name + "."); }
         }
 
-        private bool IsPolicePushPulseActive(LibertyHandScript.TargetRef target)
+        private bool IsPolicePushPulseActive(TargetRef target)
         {
             return target != null && _policePushTarget != null && _policePushTarget.Handle == target.Handle && Game.GameTime - _policePushUntil < 0;
         }
 
-        private void StartPolicePushPulse(LibertyHandScript.TargetRef target, Vector3 rayDirection)
+        private void StartPolicePushPulse(TargetRef target, Vector3 rayDirection)
         {
             if (target == null || !target.Exists || _config.PolicePushPulseMs <= 0) return;
             Vector3 direction = new Vector3(rayDirection.X, rayDirection.Y, 0f);
@@ -490,7 +490,7 @@ namespace LibertyHand
 
         private void UpdatePolicePushPulse()
         {
-            LibertyHandScript.TargetRef target = _policePushTarget;
+            TargetRef target = _policePushTarget;
             if (target == null) return;
             if (!_config.PoliceAssistEnabled || !target.Exists || !IsTargetAllowed(target) || (_held != null && _held.Handle == target.Handle))
             {
@@ -509,7 +509,7 @@ namespace LibertyHand
                     return;
                 }
 
-                float targetSpeed = System.Math.Min(_config.PolicePushMaxSpeed, 2f + 0.7f * _config.PushPower * PushStyleMultiplier());
+                float targetSpeed = Math.Min(_config.PolicePushMaxSpeed, 2f + 0.7f * _config.PushPower * PushStyleMultiplier());
                 if (travel >= 1.5f || speed >= targetSpeed)
                 {
                     SafeLog("Police push pulse completed handle=" + target.Handle + " travel=" + travel.ToString("0.00", CultureInfo.InvariantCulture) + " speed=" + speed.ToString("0.00", CultureInfo.InvariantCulture) + ".");
@@ -517,18 +517,18 @@ namespace LibertyHand
                     return;
                 }
 
-                float force = PhysicsMath.Clamp((targetSpeed - speed) * 0.9f, 0f, System.Math.Min(_config.PolicePushPulseForce, _config.PoliceAssistMaxForce));
+                float force = PhysicsMath.Clamp((targetSpeed - speed) * 0.9f, 0f, Math.Min(_config.PolicePushPulseForce, _config.PoliceAssistMaxForce));
                 if (force > 0.05f)
                     ApplyTargetForce(target, _policePushDirection * force, Vector3.Zero);
             }
-            catch (Exception reason)
+            catch (Exception ex)
             {
-                SafeLog("Police push pulse stopped: " + reason.GetType().Name + ".");
+                SafeLog("Police push pulse stopped: " + ex.GetType().Name + ".");
                 _policePushTarget = null;
             }
         }
 
-        private string GetVehiclePhysicsState(LibertyHandScript.TargetRef target)
+        private string GetVehiclePhysicsState(TargetRef target)
         {
             int handle = target.Handle;
             return "pinnedByHand=" + _frozenByUs.ContainsKey(handle) + " attached=" + ReadVehicleStateFlag("IS_CAR_ATTACHED", handle) + " inAir=" + ReadVehicleStateFlag("IS_CAR_IN_AIR_PROPER", handle) + " onAllWheels=" + ReadVehicleStateFlag("IS_VEHICLE_ON_ALL_WHEELS", handle) + " waitingCollision=" + ReadVehicleStateFlag("IS_CAR_WAITING_FOR_WORLD_COLLISION", handle) + " stuck=" + ReadVehicleStateFlag("IS_CAR_STUCK", handle);
@@ -577,10 +577,10 @@ namespace LibertyHand
                 // 2D UI sounds do not depend on a vehicle, ped, or world position.
                 Function.Call("PLAY_SOUND_FRONTEND", -1, soundName);
             }
-            catch (Exception reason)
+            catch (Exception ex)
             {
                 if (pinned) _pinCueFailed = true; else _unpinCueFailed = true;
-                SafeLog("Pin " + (pinned ? "on" : "off") + " sound unavailable: " + reason.GetType().Name + ".");
+                SafeLog("Pin " + (pinned ? "on" : "off") + " sound unavailable: " + ex.GetType().Name + ".");
             }
         }
     }

@@ -190,7 +190,7 @@ namespace LibertyHand
                 float normalizedX = PhysicsMath.Clamp(cursor.X, 0.0f, 1.0f) * 2.0f - 1.0f;
                 float normalizedY = 1.0f - PhysicsMath.Clamp(cursor.Y, 0.0f, 1.0f) * 2.0f;
                 Size resolution = Game.Resolution;
-                float aspect = resolution.Height > 0 ? (float)resolution.Width / (float)resolution.Height : 16.0f / 9.0f;
+                float aspect = resolution.Height > 0 ? (float)resolution.Width / resolution.Height : 16.0f / 9.0f;
                 float fov = PhysicsMath.Clamp(camera.FOV, 10.0f, 140.0f);
                 float tangent = (float)Math.Tan(fov * Math.PI / 360.0);
                 direction = PhysicsMath.NormalizeSafe(
@@ -293,7 +293,7 @@ namespace LibertyHand
                 if (depth <= 0.1f) return false;
 
                 Size resolution = Game.Resolution;
-                float aspect = resolution.Height > 0 ? (float)resolution.Width / (float)resolution.Height : 16.0f / 9.0f;
+                float aspect = resolution.Height > 0 ? (float)resolution.Width / resolution.Height : 16.0f / 9.0f;
                 float fov = PhysicsMath.Clamp(camera.FOV, 10.0f, 140.0f);
                 float tangent = (float)Math.Tan(fov * Math.PI / 360.0);
                 float normalizedX = PhysicsMath.Dot(delta, right) / Math.Max(0.001f, depth * tangent * aspect);

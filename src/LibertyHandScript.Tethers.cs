@@ -501,19 +501,19 @@ namespace LibertyHand
                 return;
             }
             Ped ped = target.Ped;
-            bool config = _config.PedEuphoriaEnabled &&
+            bool reactionAllowed = _config.PedEuphoriaEnabled &&
                 ped.isAlive && !ped.isInVehicle() &&
                 (_held == null || !SameTetherTarget(_held, target)) &&
                 PedTetherReactionGate.AllowsReaction(
                     pedMass, otherMass,
                     otherTarget.Kind == TargetKind.Object);
-            bool reactionReady = config &&
+            bool reactionReady = reactionAllowed &&
                 underTension &&
                 reaction.Update(stretch, endpointImpulse, Game.LastFrameTime,
                     pedMass, otherMass,
                     otherTarget.Kind == TargetKind.Object,
                     otherTarget.Kind == TargetKind.Vehicle);
-            if (!config || !underTension)
+            if (!reactionAllowed || !underTension)
             {
                 if (active)
                 {

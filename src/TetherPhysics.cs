@@ -84,7 +84,7 @@ namespace LibertyHand
                 return result;
 
             Vector3 axis = relativePosition / distance;
-            float approachSpeed = PhysicsMath.Dot(
+            float separationSpeed = PhysicsMath.Dot(
                 velocityB - velocityA, axis);
             float limitedFrameTime = Math.Min(frameTime, 0.05f);
             // Convert the per-frame coefficients to continuous-time stiffness
@@ -92,7 +92,7 @@ namespace LibertyHand
             float stiffness = springStrength * 120f;
             float dampingRate = damping * 120f;
             float impulseMagnitude = limitedFrameTime * (
-                stiffness * result.Stretch + dampingRate * approachSpeed) /
+                stiffness * result.Stretch + dampingRate * separationSpeed) /
                 (1f + dampingRate * limitedFrameTime +
                  stiffness * limitedFrameTime * limitedFrameTime);
             float maximumMass = Math.Max(massA, massB);
@@ -220,10 +220,10 @@ namespace LibertyHand
                 Body a = bodies[link.BodyA];
                 Body b = bodies[link.BodyB];
                 TetherPhysics.Result result = results[_active[i]];
-                double approach = PhysicsMath.Dot(
+                double separation = PhysicsMath.Dot(
                     b.Velocity - a.Velocity, _axis[i]);
                 _right[i] = limitedFrameTime * (
-                    stiffness * result.Stretch + dampingRate * approach);
+                    stiffness * result.Stretch + dampingRate * separation);
                 // This equals TetherPhysics.Solve's clamped two-body total when
                 // the link is isolated.
                 _upper[i] = frameLimit * Math.Min(a.Mass, b.Mass);
