@@ -71,7 +71,7 @@ namespace LibertyHand
                     _pendingDoorBreakOpenedAt = Game.GameTime;
                     _pendingDoorBreakLastOpenedAt = _pendingDoorBreakOpenedAt;
                     _pendingDoorOpenAttempts = 1;
-                    _pendingDoorBreakAt = Game.GameTime + 350;
+                    _pendingDoorBreakAt = Game.GameTime + DoorDetachTiming.OpenSettleMilliseconds;
                     return;
                 }
 
@@ -80,7 +80,7 @@ namespace LibertyHand
                 DoorDetachAction action = DoorDetachTiming.Evaluate(angle, now - _pendingDoorBreakOpenedAt, now - _pendingDoorBreakLastOpenedAt, _pendingDoorOpenAttempts);
                 if (action == DoorDetachAction.Wait)
                 {
-                    _pendingDoorBreakAt = now + 100;
+                    _pendingDoorBreakAt = now + DoorDetachTiming.PollMilliseconds;
                     return;
                 }
 
@@ -89,7 +89,7 @@ namespace LibertyHand
                     Function.Call("OPEN_CAR_DOOR", handle, doorIndex);
                     _pendingDoorBreakLastOpenedAt = Game.GameTime;
                     _pendingDoorOpenAttempts++;
-                    _pendingDoorBreakAt = Game.GameTime + 350;
+                    _pendingDoorBreakAt = Game.GameTime + DoorDetachTiming.OpenSettleMilliseconds;
                     SafeLog("Kinetic door opening retry handle=" + handle + " door=" + doorIndex + " attempt=" + _pendingDoorOpenAttempts + ".");
                     return;
                 }
@@ -398,10 +398,8 @@ namespace LibertyHand
                 bool stillStatic = Function.Call<bool>("IS_OBJECT_STATIC", handle);
                 bool hasPhysics = Function.Call<bool>("DOES_OBJECT_HAVE_PHYSICS", handle);
                 bool uprooted = Function.Call<bool>("HAS_OBJECT_BEEN_UPROOTED", handle);
-                Vector3 displacementVector = obj.Position - _staticReleaseStart;
-                float displacement = displacementVector.Length();
-                Vector3 velocityVector = obj.Velocity;
-                float speed = velocityVector.Length();
+                float displacement = (obj.Position - _staticReleaseStart).Length();
+                float speed = obj.Velocity.Length();
                 bool freeMotion = PhysicsMath.IsFinite(displacement) && displacement > 0.05f;
                 int elapsedMs = Game.GameTime - _staticReleaseRequestedAt;
                 SafeLog("Kinetic prop release verified handle=" + handle + " elapsedMs=" + elapsedMs + " wasAttached=" + _staticReleaseWasAttached + " attached=" + attached + " static=" + stillStatic + " physics=" + hasPhysics + " uprooted=" + uprooted + " displacement=" + displacement.ToString("0.000", CultureInfo.InvariantCulture) + " speed=" + speed.ToString("0.000", CultureInfo.InvariantCulture) + ".");
@@ -738,7 +736,7 @@ namespace LibertyHand
             }
 
             _nextTetherDriverCheck = Game.GameTime + 250;
-            _tetherPlayerDriverHandle = 0;
+            _tetherPlayerVehicleHandle = 0;
             try
             {
                 GTA.Ped player = Player.Character;
@@ -750,7 +748,7 @@ namespace LibertyHand
                         Ped driver = vehicle.GetPedOnSeat(VehicleSeat.Driver);
                         if (driver != null && driver.Exists() && GetHandle(driver) == GetHandle(player))
                         {
-                            _tetherPlayerDriverHandle = GetHandle(vehicle);
+                            _tetherPlayerVehicleHandle = GetHandle(vehicle);
                         }
                     }
                 }
@@ -760,8 +758,8 @@ namespace LibertyHand
             for (int i = 0; i < _tethers.Count; i++)
             {
                 TetherLink link = _tethers[i];
-                bool playerDrivingA = link.A.Kind == TargetKind.Vehicle && link.A.Handle == _tetherPlayerDriverHandle;
-                bool playerDrivingB = link.B.Kind == TargetKind.Vehicle && link.B.Handle == _tetherPlayerDriverHandle;
+                bool playerDrivingA = link.A.Kind == TargetKind.Vehicle && link.A.Handle == _tetherPlayerVehicleHandle;
+                bool playerDrivingB = link.B.Kind == TargetKind.Vehicle && link.B.Handle == _tetherPlayerVehicleHandle;
                 if (playerDrivingA != link.PlayerDrivingA || playerDrivingB != link.PlayerDrivingB)
                 {
                     link.PlayerDrivingA = playerDrivingA;

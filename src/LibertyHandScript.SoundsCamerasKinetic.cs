@@ -693,10 +693,10 @@ namespace LibertyHand
             }
             else if (_held.Kind == TargetKind.Object)
             {
-                float mass = GetForceMultiplier(_held);
+                float forceMultiplier = GetForceMultiplier(_held);
                 float power = _config.PullPower * PullStyleMultiplier();
                 float limit = appliedForceLimit > 0f && PhysicsMath.IsFinite(appliedForceLimit)
-                    ? appliedForceLimit : _config.MaximumForce * Math.Max(0.05f, mass * power);
+                    ? appliedForceLimit : _config.MaximumForce * Math.Max(0.05f, forceMultiplier * power);
                 offset = error.Length();
                 forceNormalized = appliedForce.Length() / Math.Max(0.01f, limit);
             }
@@ -793,7 +793,7 @@ namespace LibertyHand
                 _pendingDoorBreakModel = _held.Vehicle.Model.Hash;
                 _pendingDoorBreakIndex = _kineticDoorIndex;
                 _pendingDoorLocalPoint = _kineticDoorLocalPoint;
-                _pendingDoorBreakAt = Game.GameTime + 150;
+                _pendingDoorBreakAt = Game.GameTime + DoorDetachTiming.ReleaseDelayMilliseconds;
                 _pendingDoorBreakStage = 0;
                 _pendingDoorAutoGrab = true;
                 _pendingDoorObservedObjects.Clear();

@@ -332,7 +332,7 @@ namespace LibertyHand
             {
                 TetherForce item = accumulated[i];
                 if (item.Target.Kind != TargetKind.Vehicle ||
-                    item.Target.Handle != _tetherPlayerDriverHandle)
+                    item.Target.Handle != _tetherPlayerVehicleHandle)
                 {
                     continue;
                 }
