@@ -337,12 +337,12 @@ namespace LibertyHand {
                 state = new CorpseState { Ped = ped, ModelHash = model, LastUse = now };
                 _corpses[handle] = state;
             }
-            bool touchOutOfBand = !retargeted && Elapsed(now, state.LastUse) >= RetryMs;
+            bool resumedAfterIdle = !retargeted && Elapsed(now, state.LastUse) >= RetryMs;
             state.Ped = ped;
             state.LastUse = now;
             bool observedRagdoll = ped.isRagdoll;
             if (state.Attempted && (Elapsed(now, state.LastAttempt) < RetryMs ||
-                (state.Prepared && observedRagdoll && !touchOutOfBand &&
+                (state.Prepared && observedRagdoll && !resumedAfterIdle &&
                 Elapsed(now, state.LastAttempt) < RefreshMs))) {
                 return state.Prepared;
             }
@@ -356,18 +356,18 @@ namespace LibertyHand {
                 state.Prepared = Function.Call<bool>("SWITCH_PED_TO_RAGDOLL",
                     new Parameter(handle), new Parameter(10000), new Parameter(60000),
                     new Parameter(1), new Parameter(true), new Parameter(true), new Parameter(false));
-                if (state.Attempts <= 3 || touchOutOfBand) {
+                if (state.Attempts <= 3 || resumedAfterIdle) {
                     Report("Corpse physics prepare handle=" + handle + " model=" + model +
                         " wasRagdoll=" + observedRagdoll + " mode=1 accepted=" + state.Prepared + ".");
                 }
-                if (state.Prepared && (retargeted || touchOutOfBand ||
+                if (state.Prepared && (retargeted || resumedAfterIdle ||
                     state.SamplesRemaining == 0)) {
                     state.SampleOrigin = ped.Position;
                     state.NextSample = now + 250;
                     state.SamplesRemaining = 3;
                 }
             } catch (Exception exception) {
-                if (state.Attempts <= 3 || touchOutOfBand) {
+                if (state.Attempts <= 3 || resumedAfterIdle) {
                     Report("Corpse physics preparation failed handle=" + handle + ": " + exception.GetType().Name + ".");
                 }
             }
