@@ -267,8 +267,8 @@ namespace LibertyHand
             c.FreeCameraTeleportKey = GetKey(values, "FreeCamera.TeleportKey", c.FreeCameraTeleportKey, report);
             if (c.FreeCameraDownKey == c.FreeCameraSlowKey)
             {
-                c.FreeCameraDownKey = Keys.Q;
-                if (report != null) report("FreeCamera.DownKey matches SlowKey; using Q for descent.");
+                c.FreeCameraDownKey = c.FreeCameraSlowKey == Keys.Q ? Keys.Z : Keys.Q;
+                if (report != null) report("FreeCamera.DownKey matches SlowKey; using " + c.FreeCameraDownKey + " for descent.");
             }
             c.FreeCameraDisableDuringMissions = GetBool(values, "FreeCamera.DisableDuringMissions", c.FreeCameraDisableDuringMissions, report);
             c.ThrowEnabled = GetBool(values, "Throw.Enabled", c.ThrowEnabled, report);

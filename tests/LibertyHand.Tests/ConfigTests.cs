@@ -50,6 +50,10 @@ namespace LibertyHand.Tests
             Assert.Equal(Keys.LMenu, config.InteractionKey);
             Assert.Equal(Keys.Q, config.FreeCameraDownKey);
             Assert.Contains("FreeCamera.DownKey matches SlowKey; using Q for descent.", report);
+
+            config = Load("[FreeCamera]\nSlowKey=Q\n", report);
+            Assert.Equal(Keys.Z, config.FreeCameraDownKey);
+            Assert.Contains("FreeCamera.DownKey matches SlowKey; using Z for descent.", report);
         }
 
         [Fact]
